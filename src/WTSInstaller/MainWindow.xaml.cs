@@ -152,7 +152,7 @@ namespace WTSInstaller
             {
                 if(File.Exists(AppDomain.CurrentDomain.BaseDirectory + @"\engine.zip"))
                 {
-                    ZipFile.ExtractToDirectory(AppDomain.CurrentDomain.BaseDirectory + @"\engine.zip", CacheDirectory);
+                    ExtractToDirectoryReplacing(AppDomain.CurrentDomain.BaseDirectory + @"\engine.zip", CacheDirectory);
 
                     File.Delete(AppDomain.CurrentDomain.BaseDirectory + @"\engine.zip");
                 }
@@ -249,7 +249,7 @@ namespace WTSInstaller
                         }
                     }
 
-                    ZipFile.ExtractToDirectory(UpdateZipFilePath, AppDomain.CurrentDomain.BaseDirectory);
+                    ExtractToDirectoryReplacing(UpdateZipFilePath, AppDomain.CurrentDomain.BaseDirectory);
                 }
                 catch (Exception ex)
                 {
@@ -258,6 +258,32 @@ namespace WTSInstaller
                 }
             });
             await Task.Delay(3000);
+        }
+
+        private static void ExtractToDirectoryReplacing(string zipPath, string directory)
+        {
+            string root = Path.GetFullPath(directory).TrimEnd('\\') + @"\";
+
+            using (ZipArchive archive = ZipFile.OpenRead(zipPath))
+            {
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    try
+                    {
+                        string target = Path.GetFullPath(root + entry.FullName);
+                        if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                            throw new IOException("Zip entry is outside the target directory: " + entry.FullName);
+
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        if (entry.Name.Length > 0)
+                            entry.ExtractToFile(target, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        WriteLog.WriteLogs(ex.Message);
+                    }
+                }
+            }
         }
 
         private async Task ExtractDatabaseUpdate()
