@@ -19,10 +19,12 @@ public class WriteLog
 
         try
         {
-            objLogWriter = File.AppendText(strFilePath);
-            objLogWriter.WriteLine(string.Format("{0:dd-MMM-yyyy, hh:mm:ss tt} - On {2} In {3} At Line No. {4} -> {1} ", DateTime.Now, pMsg, Path.GetFileName(file), member, line));
-            objLogWriter.Flush();
-            objLogWriter.Close();
+            using (objLogWriter = File.AppendText(strFilePath))
+            {
+                objLogWriter.WriteLine(string.Format("{0:dd-MMM-yyyy, hh:mm:ss tt} - On {2} In {3} At Line No. {4} -> {1} ", DateTime.Now, pMsg, Path.GetFileName(file), member, line));
+                objLogWriter.Flush();
+                objLogWriter.Close();
+            }
         }
         catch (Exception ex)
         {
