@@ -329,9 +329,9 @@ namespace WTSInstaller
         {
             DownloadingProgress = new Tuple<DateTime, long, long>(DateTime.Now, downloadProgressChangedEventArgs.TotalBytesToReceive, downloadProgressChangedEventArgs.BytesReceived);
 
-            lblDownloadStatus.Content = "Downloading " + DownloadType + ": " + (((DownloadingProgress.Item3 * 100) / DownloadingProgress.Item2)).ToString() + "% - " + BytesToString(DownloadingProgress.Item2) + " / " + BytesToString(DownloadingProgress.Item3);
+            lblDownloadStatus.Content = "Downloading " + DownloadType + ": " + downloadProgressChangedEventArgs.ProgressPercentage.ToString() + "% - " + BytesToString(DownloadingProgress.Item3) + " / " + BytesToString(DownloadingProgress.Item2);
 
-            pbUpdater.Value = ((DownloadingProgress.Item3 * 100) / DownloadingProgress.Item2);
+            pbUpdater.Value = downloadProgressChangedEventArgs.ProgressPercentage;
         }
 
         public void RunApplication()
