@@ -545,24 +545,26 @@ namespace WTSInstaller
         {
             try
             {
-                var proc = new Process();
-                var procStartInfo = new ProcessStartInfo("cmd.exe", "/c " + command);
-                procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                procStartInfo.RedirectStandardOutput = true;
-                procStartInfo.UseShellExecute = false;
-                procStartInfo.Verb = "runas";
-
-                if (workingDirectory != null)
+                using (var proc = new Process())
                 {
-                    procStartInfo.WorkingDirectory = workingDirectory;
-                }
+                    var procStartInfo = new ProcessStartInfo("cmd.exe", "/c " + command);
+                    procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    procStartInfo.RedirectStandardOutput = true;
+                    procStartInfo.UseShellExecute = false;
+                    procStartInfo.Verb = "runas";
 
-                procStartInfo.CreateNoWindow = true;
-                proc.StartInfo = procStartInfo;
-                proc.Start();
-                proc.WaitForExit();
-                string data = proc.StandardOutput.ReadToEnd();
-                return data;
+                    if (workingDirectory != null)
+                    {
+                        procStartInfo.WorkingDirectory = workingDirectory;
+                    }
+
+                    procStartInfo.CreateNoWindow = true;
+                    proc.StartInfo = procStartInfo;
+                    proc.Start();
+                    proc.WaitForExit();
+                    string data = proc.StandardOutput.ReadToEnd();
+                    return data;
+                }
             }
             catch(Exception ex)
             {
