@@ -338,10 +338,10 @@ namespace WTSInstaller
         {
             try
             {
-                var proc = new ProcessStartInfo();
-                proc.FileName = "Lanbevik Total Security.exe";
-                proc.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                Process.Start(proc);
+                var procStartInfo = new ProcessStartInfo();
+                procStartInfo.FileName = "Lanbevik Total Security.exe";
+                procStartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                Process.Start(procStartInfo);
                 Environment.Exit(0);
             }
             catch (Exception ex)
