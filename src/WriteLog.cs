@@ -28,7 +28,7 @@ public class WriteLog
         }
         catch (Exception ex)
         {
-            throw new Exception("ERROR: write log: " + ex.Message.ToString(), ex);
+            throw new Exception("ERROR: write log: " + ex.Message, ex);
         }
     }
 

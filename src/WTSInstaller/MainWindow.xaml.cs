@@ -163,8 +163,7 @@ namespace WTSInstaller
         {
             await Task.Run(() =>
             {
-                string pn = "Lanbevik Total Security";
-                foreach (var process in Process.GetProcessesByName(pn))
+                foreach (var process in Process.GetProcessesByName("Lanbevik Total Security"))
                 {
                     process.Kill();
                 }
@@ -359,7 +358,7 @@ namespace WTSInstaller
 
                 int place = 0;
 
-                decimal num = (decimal)bytes;
+                decimal num = bytes;
 
                 while (Math.Round(num / 1024) >= 1)
                 {
@@ -562,8 +561,7 @@ namespace WTSInstaller
                     proc.StartInfo = procStartInfo;
                     proc.Start();
                     proc.WaitForExit();
-                    string data = proc.StandardOutput.ReadToEnd();
-                    return data;
+                    return proc.StandardOutput.ReadToEnd();
                 }
             }
             catch(Exception ex)
