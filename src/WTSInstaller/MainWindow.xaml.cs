@@ -59,12 +59,12 @@ namespace WTSInstaller
 
                 if (File.Exists(DownloadLinkFilePath))
                 {
-                    string repData = File.ReadAllText(DownloadLinkFilePath);
+                    string downloadLinkData = File.ReadAllText(DownloadLinkFilePath);
 
-                    if (!string.IsNullOrEmpty(repData) && repData.Contains(";"))
+                    if (!string.IsNullOrEmpty(downloadLinkData) && downloadLinkData.Contains(";"))
                     {
-                        DownloadUrl = repData.Split(';')[0];
-                        DownloadType = repData.Split(';')[1];
+                        DownloadUrl = downloadLinkData.Split(';')[0];
+                        DownloadType = downloadLinkData.Split(';')[1];
 
                         if (string.IsNullOrEmpty(DownloadUrl))
                         {
@@ -324,13 +324,13 @@ namespace WTSInstaller
             }
         }
 
-        private void DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs downloadProgressChangedEventArgs)
+        private void DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            DownloadingProgress = new Tuple<DateTime, long, long>(DateTime.Now, downloadProgressChangedEventArgs.TotalBytesToReceive, downloadProgressChangedEventArgs.BytesReceived);
+            DownloadingProgress = new Tuple<DateTime, long, long>(DateTime.Now, e.TotalBytesToReceive, e.BytesReceived);
 
-            lblDownloadStatus.Content = "Downloading " + DownloadType + ": " + downloadProgressChangedEventArgs.ProgressPercentage.ToString() + "% - " + BytesToString(DownloadingProgress.Item3) + " / " + BytesToString(DownloadingProgress.Item2);
+            lblDownloadStatus.Content = "Downloading " + DownloadType + ": " + e.ProgressPercentage.ToString() + "% - " + BytesToString(DownloadingProgress.Item3) + " / " + BytesToString(DownloadingProgress.Item2);
 
-            pbUpdater.Value = downloadProgressChangedEventArgs.ProgressPercentage;
+            pbUpdater.Value = e.ProgressPercentage;
         }
 
         public void RunApplication()
@@ -393,12 +393,12 @@ namespace WTSInstaller
 
             if(File.Exists(DownloadLinkFilePath))
             {
-                string repData = File.ReadAllText(DownloadLinkFilePath);
+                string downloadLinkData = File.ReadAllText(DownloadLinkFilePath);
 
-                if(!string.IsNullOrEmpty(repData) && repData.Contains(";"))
+                if(!string.IsNullOrEmpty(downloadLinkData) && downloadLinkData.Contains(";"))
                 {
-                    DownloadUrl = repData.Split(';')[0];
-                    DownloadType = repData.Split(';')[1];
+                    DownloadUrl = downloadLinkData.Split(';')[0];
+                    DownloadType = downloadLinkData.Split(';')[1];
 
                     if(string.IsNullOrEmpty(DownloadUrl))
                     {
@@ -412,8 +412,8 @@ namespace WTSInstaller
             {
                 if (Directory.Exists(CacheDirectory))
                 {
-                    string rData = RunCommand("sc query EndpointProtectionService");
-                    if (rData.Contains("does not exist"))
+                    string serviceQuery = RunCommand("sc query EndpointProtectionService");
+                    if (serviceQuery.Contains("does not exist"))
                     {
                         Directory.Delete(CacheDirectory, true);
 
